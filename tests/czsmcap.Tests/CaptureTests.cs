@@ -29,12 +29,15 @@ namespace czsmcap.Tests
             return new Bitmap(Path.Combine(dir, parameters[parameters.Length - 1]));
         }
 
-        /// <summary>Asserts that the window's top-left corner lies at x,y of the image.</summary>
-        static void assertWindowCornerAt(Bitmap bitmap, int x, int y)
+        /// <summary>
+        /// Asserts that a corner of the window lies at x,y of the image: the window's top-left
+        /// corner with outward -1, its bottom-right corner with outward 1.
+        /// </summary>
+        static void assertWindowCornerAt(Bitmap bitmap, int x, int y, int outward)
         {
             Assert.Equal(XServer.WindowColour, colour(bitmap, x, y));
-            Assert.Equal(XServer.RootColour, colour(bitmap, x - 1, y));
-            Assert.Equal(XServer.RootColour, colour(bitmap, x, y - 1));
+            Assert.Equal(XServer.RootColour, colour(bitmap, x + outward, y));
+            Assert.Equal(XServer.RootColour, colour(bitmap, x, y + outward));
         }
 
         [Fact]
@@ -60,16 +63,12 @@ namespace czsmcap.Tests
             string dir = Czsmcap.NewFolder();
             screen.MovePointer(95, 45);
             using (Bitmap bitmap = capture(dir, "CURSOR", "0", "0", "20", "20", "1", "1", "0", "cursor.png"))
-                assertWindowCornerAt(bitmap, 5, 5);
+                assertWindowCornerAt(bitmap, 5, 5, -1);
 
             // Off the window, past its bottom-right corner at 299,149.
             screen.MovePointer(290, 140);
             using (Bitmap bitmap = capture(dir, "CURSOR", "0", "0", "20", "20", "1", "1", "0", "cursor2.png"))
-            {
-                Assert.Equal(XServer.WindowColour, colour(bitmap, 9, 9));
-                Assert.Equal(XServer.RootColour, colour(bitmap, 10, 9));
-                Assert.Equal(XServer.RootColour, colour(bitmap, 9, 10));
-            }
+                assertWindowCornerAt(bitmap, 9, 9, 1);
         }
 
         [Fact]
@@ -80,7 +79,7 @@ namespace czsmcap.Tests
             // 42,20 times 2 plus 11,5 is 95,45.
             screen.MovePointer(42, 20);
             using (Bitmap bitmap = capture(dir, "CURSOR", "11", "5", "20", "20", "1", "1", "0", "scaled.png"))
-                assertWindowCornerAt(bitmap, 5, 5);
+                assertWindowCornerAt(bitmap, 5, 5, -1);
         }
     }
 }

@@ -70,7 +70,8 @@ namespace czsmcap.Tests
         public void Dispose()
         {
             XCloseDisplay(display);
-            xvfb.Kill();
+            // Stopped by SIGTERM, Xvfb removes its lock file and socket.
+            Process.Start("kill", "-TERM " + xvfb.Id).WaitForExit();
             xvfb.WaitForExit();
         }
     }
