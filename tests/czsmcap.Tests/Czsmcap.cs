@@ -78,7 +78,8 @@ namespace czsmcap.Tests
         /// </summary>
         public static string RunUntilCtrlC(string dir, string display, Func<string, bool> ready)
         {
-            string command = "mono '" + Exe + "' e";
+            // exec: a shell (dash) left waiting would die of the Ctrl+C itself.
+            string command = "exec mono '" + Exe + "' e";
             var info = startInfo(dir, display, "env", "--default-signal=INT script -qfec \"" + command + "\" /dev/null");
             var output = new StringBuilder();
             using (Process process = new Process { StartInfo = info })
