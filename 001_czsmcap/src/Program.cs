@@ -669,8 +669,12 @@ namespace czsmcap
                                 if (args.Length != 14)
                                     badparam = true;
                             }
+                            else if (args.Length != 12)
+                                badparam = true;
                         }
                     }
+                    else if (args.Length != 10)
+                        badparam = true;
                 }
                 if (badparam)
                 {
@@ -786,7 +790,7 @@ namespace czsmcap
                     if (shkind == 0)
                         process.StartInfo.Arguments = "hb 0 0 " + lsstr + " T";
                     else
-                        process.StartInfo.Arguments = "hb 0 0 " + lsstr + " F " + imagefilename + " " + imagecopyfilename;
+                        process.StartInfo.Arguments = "hb 0 0 " + lsstr + " F \"" + imagefilename + "\" \"" + imagecopyfilename + "\"";
 
                     process.Start();
                 }
@@ -796,6 +800,7 @@ namespace czsmcap
             }
 
             long[] head = new long[8];
+            long imagemapsize = 0;
             bool brk = false;
             DateTime st1 = DateTime.Now;
             // Without the companion (ssnd false) the loop body runs exactly once, saving a single
@@ -946,12 +951,20 @@ namespace czsmcap
 
                                 if (memoryMappedFileInfo == null)
                                 {
-                                    // Created only once, on the first frame. The image mapping's
-                                    // size is fixed by that first frame's byte length, so later
-                                    // frames are assumed to encode to at most the same size. The
-                                    // names must match the ones the companion opens.
+                                    // Created on the first frame, the image mapping sized by that
+                                    // frame's byte length. The names must match the ones the
+                                    // companion opens.
                                     memoryMappedFileInfo = MemoryMappedFile.CreateNew("ssndimagefmt", head.Length);
                                     memoryMappedFileImage = MemoryMappedFile.CreateNew("ssndimagedata", ar.Length);
+                                    imagemapsize = ar.Length;
+                                }
+                                else if (ar != null && ar.Length > imagemapsize)
+                                {
+                                    // A larger frame (the size changed at a settings reload) gets
+                                    // a new image mapping of its own size.
+                                    memoryMappedFileImage.Dispose();
+                                    memoryMappedFileImage = MemoryMappedFile.CreateNew("ssndimagedata", ar.Length);
+                                    imagemapsize = ar.Length;
                                 }
                                 try
                                 {

@@ -60,8 +60,11 @@ namespace briribex
         {
             if (sp != null)
             {
-                sp.DiscardInBuffer();
-                sp.DiscardOutBuffer();
+                if (sp.IsOpen)
+                {
+                    sp.DiscardInBuffer();
+                    sp.DiscardOutBuffer();
+                }
                 sp.Close();
                 sp.Dispose();
             }

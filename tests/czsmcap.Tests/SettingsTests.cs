@@ -63,6 +63,8 @@ namespace czsmcap.Tests
 
             Assert.Equal(shown, firstLine(Czsmcap.Run(dir, "p", "CURSOR", "0", "0")));
             Assert.Equal(shown, firstLine(Czsmcap.Run(dir, "p", "CURSOR", "0", "0", "9", "9", "1", "1", "0", "BRIRIBEX", "A", "F")));
+            Assert.Equal(shown, firstLine(Czsmcap.Run(dir, "p", "CURSOR", "0", "0", "9", "9", "1", "1", "0", "x.png", "extra")));
+            Assert.Equal(shown, firstLine(Czsmcap.Run(dir, "p", "CURSOR", "0", "0", "9", "9", "1", "1", "0", "BRIRIBEX", "A", "T", "extra")));
             Assert.Equal(stored, File.ReadAllText(Path.Combine(dir, "captureparameter.txt")));
         }
 

@@ -111,6 +111,11 @@ namespace czsmcap.Tests
             a.Close();
             Assert.False(File.Exists(log));
             b.Close();
+
+            // Closed without being opened, it still lets go of the log.
+            File.WriteAllText(log, "old");
+            new VSerial(port("A"), "\n", false, false, 1000, 5000, 9600, Parity.None, 8, StopBits.One, Handshake.None).Close();
+            File.Open(log, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
     }
 }
