@@ -15,7 +15,7 @@ namespace czsmcap.Tests
         public static readonly string Root = findRoot(AppDomain.CurrentDomain.BaseDirectory);
         // The test assembly sits in tests/czsmcap.Tests/bin/CONFIGURATION/net48.
         static readonly string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-        public static readonly string Exe = Path.Combine(Root, "001_czsmcap", "bin", configuration, "net48", "czsmcap.exe");
+        public static readonly string Exe = Path.Combine(Root, "czsmcap", "bin", configuration, "net48", "czsmcap.exe");
         public static readonly string Companion = Path.Combine(Root, "stubs", "briribex", "bin", configuration, "net48", "briribex.exe");
 
         static string findRoot(string dir)
