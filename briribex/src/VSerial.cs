@@ -97,7 +97,7 @@ namespace briribex
                 {
                     // Only the very first block sent, and only when it starts with 'B', is kept
                     // out of the log; wbuf[0] is checked, not wbuf[offset].
-                    if (!first || wbuf[0] != (byte)'B')
+                    if (!first || wbuf[0] != 'B')
                     {
                         bw.Write(wbuf, offset, wbufi);
                     }

@@ -144,7 +144,7 @@ namespace czsmcap
                     return ScreenScalingFactor;
                 }
             }
-            return ((float)displayscale) / 100.0f;
+            return displayscale / 100.0f;
         }
 
         /// <summary>
@@ -253,8 +253,8 @@ namespace czsmcap
                     // hotspot-corrected position, scaled from logical to physical pixels. Example:
                     // a cursor at 500,300 with scalefactor 1.5 and x=-64, y=-32 gives an origin of
                     // 686,418.
-                    x = (int)(cx * scalefactor + (float)x);
-                    y = (int)(cy * scalefactor + (float)y);
+                    x = (int)(cx * scalefactor + x);
+                    y = (int)(cy * scalefactor + y);
                     bmpg = Graphics.FromImage(bitmap);
                     bmpg.CopyFromScreen(x, y, 0, 0, new Size(width, height));
                     hdc = bmpg.GetHdc();
@@ -308,9 +308,8 @@ namespace czsmcap
             var g = Graphics.FromImage(bitmap);
 
             IntPtr hdcDest = g.GetHdc();
-            // Flag 2 is PW_RENDERFULLCONTENT, which lets windows that draw through composition
-            // render into the DC.
-            bool ret = PrintWindow(hWnd, hdcDest, 2);
+            // PW_RENDERFULLCONTENT lets windows that draw through composition render into the DC.
+            bool ret = PrintWindow(hWnd, hdcDest, PW_RENDERFULLCONTENT);
 
             if (ret)
             {
@@ -354,7 +353,7 @@ namespace czsmcap
             Process[] processlist = Process.GetProcesses()
                 .Where(p => (p.ProcessName.IndexOf(name) == 0 || p.MainWindowTitle.IndexOf(name) == 0) && p.MainWindowTitle.IndexOf("czsmcap") == -1)
                 .ToArray();
-            hwd = (IntPtr)0;
+            hwd = IntPtr.Zero;
             foreach (Process process in processlist)
             {
                 RECT rc = new RECT();
@@ -764,14 +763,14 @@ namespace czsmcap
                         // old frame or stop at once.
                         File.Delete(endfilename);
                     }
-                    catch (Exception _)
+                    catch (Exception)
                     {
                     }
                     try
                     {
                         File.Delete(imagefilename);
                     }
-                    catch (Exception _)
+                    catch (Exception)
                     {
                     }
                 }
@@ -865,7 +864,7 @@ namespace czsmcap
                     }
                     else
                     {
-                        IntPtr hwd = (IntPtr)0;
+                        IntPtr hwd = IntPtr.Zero;
                         try
                         {
                             // Negative offsets are clamped to zero for window captures because the
