@@ -139,9 +139,7 @@ namespace czsmcap
                     // The ratio of physical to logical height is the DPI scale. Example: 2160 /
                     // 1440 = 1.5. Coordinates from cursor APIs are multiplied by it to reach
                     // CopyFromScreen pixels.
-                    float ScreenScalingFactor = PhysicalScreenHeight / (float)LogicalScreenHeight;
-
-                    return ScreenScalingFactor;
+                    return PhysicalScreenHeight / (float)LogicalScreenHeight;
                 }
             }
             return displayscale / 100.0f;
@@ -229,8 +227,7 @@ namespace czsmcap
                     bmpg.Dispose();
                     return bitmap;
                 }
-                IntPtr hdc = IntPtr.Zero;
-                hdc = bmpg.GetHdc();
+                IntPtr hdc = bmpg.GetHdc();
 
                 IntPtr hCursor = IntPtr.Zero;
                 try
@@ -263,9 +260,8 @@ namespace czsmcap
 
                 if (hCursor != IntPtr.Zero)
                 {
-                    IntPtr hAbr = IntPtr.Zero;
-                    int w = (int)(cx * scalefactor);
-                    int h = (int)(cy * scalefactor);
+                    int physicalx = (int)(cx * scalefactor);
+                    int physicaly = (int)(cy * scalefactor);
                     int iwx = (int)(iw * scalefactor);
                     int ihx = (int)(ih * scalefactor);
 
@@ -275,7 +271,7 @@ namespace czsmcap
                         // physical pixels minus the capture origin. In cursor mode this is just
                         // -x,-y of the stored offsets, e.g. 64,32, so the pointer stays at the
                         // same spot in every frame.
-                        DrawIconEx(hdc, w - x, h - y, hCursor, iwx, ihx, 0, hAbr, DI_NORMAL | DI_COMPAT);
+                        DrawIconEx(hdc, physicalx - x, physicaly - y, hCursor, iwx, ihx, 0, IntPtr.Zero, DI_NORMAL | DI_COMPAT);
                     }
                     catch (Exception)
                     {
@@ -677,9 +673,9 @@ namespace czsmcap
                 }
                 if (badparam)
                 {
-                    string[] s2 = new string[13];
-                    getCaptureParameter(s2);
-                    Console.WriteLine(s2[0] + " posx=" + s2[1] + " posy=" + s2[2] + " width=" + s2[3] + " height=" + s2[4] + " scalex=" + s2[5] + " scaley=" + s2[6] + " delaymsec=" + s2[7] + " " + s2[8] + " " + s2[9] + " " + s2[10] + " " + s2[11] + " " + s2[12]);
+                    string[] stored = new string[13];
+                    getCaptureParameter(stored);
+                    Console.WriteLine(stored[0] + " posx=" + stored[1] + " posy=" + stored[2] + " width=" + stored[3] + " height=" + stored[4] + " scalex=" + stored[5] + " scaley=" + stored[6] + " delaymsec=" + stored[7] + " " + stored[8] + " " + stored[9] + " " + stored[10] + " " + stored[11] + " " + stored[12]);
                     return 0;
                 }
                 setCaptureParameter(args);
@@ -895,17 +891,17 @@ namespace czsmcap
 
                     if (bitmap != null)
                     {
-                        Bitmap bitmap2 = null;
+                        Bitmap scaledbitmap = null;
                         try
                         {
                             // Scaling to width*scalex by height*scaley. A zero or negative result
                             // makes the Bitmap constructor throw, and the frame then falls back to
                             // 1x1 so the send path still runs.
-                            bitmap2 = new Bitmap(bitmap, (int)(width * scalex), (int)(height * scaley));
+                            scaledbitmap = new Bitmap(bitmap, (int)(width * scalex), (int)(height * scaley));
                         }
                         catch (Exception)
                         {
-                            bitmap2 = new Bitmap(bitmap, 1, 1);
+                            scaledbitmap = new Bitmap(bitmap, 1, 1);
                         }
                         bitmap.Dispose();
 
@@ -922,7 +918,7 @@ namespace czsmcap
                                 {
                                     using (MemoryStream ms = new MemoryStream())
                                     {
-                                        bitmap2.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
+                                        scaledbitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
                                         ar = ms.ToArray();
                                     }
                                 }
@@ -944,8 +940,8 @@ namespace czsmcap
                                 }
                                 else
                                     head[1] = ar.Length; //ssndに終了通知しない
-                                head[2] = bitmap2.Width;
-                                head[3] = bitmap2.Height;
+                                head[2] = scaledbitmap.Width;
+                                head[3] = scaledbitmap.Height;
                                 head[4] = 3;
 
                                 if (memoryMappedFileInfo == null)
@@ -992,7 +988,7 @@ namespace czsmcap
                                 catch (Exception)
                                 {
                                 }
-                                bitmap2.Dispose();
+                                scaledbitmap.Dispose();
 
                                 Thread.Sleep(1);
                             }
@@ -1010,13 +1006,13 @@ namespace czsmcap
                                 byte[] ar = null;
                                 System.Drawing.Imaging.ImageFormat imgformat = getImageFormat(imagefilename);
 
-                                if (bitmap2 != null)
+                                if (scaledbitmap != null)
                                 {
                                     try
                                     {
                                         using (MemoryStream ms = new MemoryStream())
                                         {
-                                            bitmap2.Save(ms, imgformat);
+                                            scaledbitmap.Save(ms, imgformat);
                                             ar = ms.ToArray();
                                         }
                                     }
@@ -1024,7 +1020,7 @@ namespace czsmcap
                                     {
                                         ar = null;
                                     }
-                                    bitmap2.Dispose();
+                                    scaledbitmap.Dispose();
                                 }
 
                                 if (ar != null)
@@ -1060,12 +1056,12 @@ namespace czsmcap
 
                             try
                             {
-                                bitmap2.Save(bmpfname, imgformat);
+                                scaledbitmap.Save(bmpfname, imgformat);
                             }
                             catch (Exception)
                             {
                             }
-                            bitmap2.Dispose();
+                            scaledbitmap.Dispose();
 
                             //連係ソフト briribex.exe 表示制御通知
                             if (File.Exists("briribex.exe"))
